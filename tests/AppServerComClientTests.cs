@@ -14,7 +14,8 @@ namespace AppServerBridge.Tests
 
     /// <summary>
     /// Each test runs against its own stand-in application server, hosted in this process on a free
-    /// loopback port, so sessions a test leaves open (as a retry leaves its first channel) end with it.
+    /// loopback port: Mono's service host accepts at most ten open sessions by default, so sessions a
+    /// test leaves open (as a retry leaves its first channel) end with that test.
     /// </summary>
     public class AppServerComClientTests: IDisposable
     {
