@@ -494,7 +494,7 @@ namespace AppServerBridge
         /// Rebuilds the channel from the endpoint values last passed to Set_Appserver, then replays
         /// the login with the data last passed to ProgramLogin. Both must have been called once
         /// before any retry path runs. Only a login result of 1 becomes a COMException carrying the
-        /// server's error text; any other result lets the caller repeat its request on the new
+        /// login's error text; any other result lets the caller repeat its request on the new
         /// channel.
         /// </summary>
         private void InicializaServer()
@@ -530,18 +530,18 @@ namespace AppServerBridge
             }
             catch (CommunicationException exception2)
             {
-                // On a communication failure or a timeout, login reports 0 with the exception text
-                // instead of throwing. InicializaServer throws only on 1, so a replayed login that
-                // fails this way still lets the retried request go ahead.
+                // On a communication failure or a timeout, login reports 1 with the exception text
+                // instead of throwing, as for a refused login, so InicializaServer stops a retry whose
+                // replayed login fails this way.
                 p_data_out = 0;
                 p_txtError = exception2.Message;
-                return 0;
+                return 1;
             }
             catch (TimeoutException exception3)
             {
                 p_data_out = 0;
                 p_txtError = exception3.Message;
-                return 0;
+                return 1;
             }
             catch (Exception exception4)
             {
@@ -551,10 +551,14 @@ namespace AppServerBridge
 
         /// <summary>
         /// Both values are kept so InicializaServer can rebuild the channel with the same
-        /// arguments. Each call replaces the current channel.
+        /// arguments. Each call aborts and replaces the current channel.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
+            if (this.com != null)
+            {
+                ((IClientChannel) this.com).Abort();
+            }
             this.g_valueA = valueA;
             this.g_valueB = valueB;
             this.com = new ServiceWrapper<IAppServerWcfContract>(valueA, valueB).Channel;

@@ -7,6 +7,7 @@ namespace AppServerBridge.Tests
     using System.Net.Sockets;
     using System.Reflection;
     using System.Runtime.InteropServices;
+    using System.Runtime.Remoting;
     using System.Runtime.Remoting.Messaging;
     using System.Runtime.Remoting.Proxies;
     using System.ServiceModel;
@@ -15,7 +16,7 @@ namespace AppServerBridge.Tests
     /// <summary>
     /// Each test runs against its own stand-in application server, hosted in this process on a free
     /// loopback port: Mono's service host accepts at most ten open sessions by default, so sessions a
-    /// test leaves open (as a retry leaves its first channel) end with that test.
+    /// test leaves open end with that test.
     /// </summary>
     public class AppServerComClientTests: IDisposable
     {
@@ -192,7 +193,7 @@ namespace AppServerBridge.Tests
         }
 
         [Fact]
-        public void CommunicationFailureIsRetriedOrReportedAndLoginReportsItAsZero()
+        public void CommunicationFailureIsRetriedOrReportedAndLoginReportsItAsOne()
         {
             AppServerComClient client = this.Connect("ana");
             Drop(client);
@@ -203,7 +204,7 @@ namespace AppServerBridge.Tests
             object dataOut;
             Assert.Equal(typeof(CommunicationException).FullName + Inactivity, Assert.Throws<COMException>(() => client.Generic(new object[0], out dataOut)).Message);
             string error;
-            Assert.Equal(0, client.ProgramLogin(new object[] { "ana" }, out dataOut, out error));
+            Assert.Equal(1, client.ProgramLogin(new object[] { "ana" }, out dataOut, out error));
             Assert.Equal("Conexion perdida", error);
             Assert.Equal("dsEmpleados,dsNomina", client.AS_GetProviderNames());
         }
@@ -229,7 +230,8 @@ namespace AppServerBridge.Tests
 
         /// <summary>
         /// Mono reports a dropped connection as IOException or SocketException, so the drop is
-        /// simulated: the client's channel is swapped for one whose calls throw CommunicationException.
+        /// simulated: the client's channel is swapped for one whose calls throw CommunicationException
+        /// and that, like a real channel, can be aborted.
         /// </summary>
         private static void Drop(AppServerComClient client)
         {
@@ -253,14 +255,25 @@ namespace AppServerBridge.Tests
             return client;
         }
 
-        private class DroppedChannel: RealProxy
+        private class DroppedChannel: RealProxy, IRemotingTypeInfo
         {
             public DroppedChannel() : base(typeof(IAppServerWcfContract))
             {
             }
 
+            public string TypeName { get; set; }
+
+            public bool CanCastTo(Type fromType, object o)
+            {
+                return fromType == typeof(IAppServerWcfContract) || fromType == typeof(IClientChannel);
+            }
+
             public override IMessage Invoke(IMessage msg)
             {
+                if (((IMethodCallMessage) msg).MethodName == "Abort")
+                {
+                    return new ReturnMessage(null, null, 0, null, (IMethodCallMessage) msg);
+                }
                 return new ReturnMessage(new CommunicationException("Conexion perdida"), (IMethodCallMessage) msg);
             }
         }
