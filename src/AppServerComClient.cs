@@ -6,7 +6,6 @@ namespace AppServerBridge
     using System;
     using System.Runtime.InteropServices;
     using System.ServiceModel;
-    using System.ServiceModel.Channels;
 
     /// <summary>
     /// AutoDual exposes this class's own public members to COM clients for both early and late

@@ -3,7 +3,6 @@ namespace AppServerBridge.ServiceReference
     using System;
     using System.CodeDom.Compiler;
     using System.ServiceModel;
-    using System.ServiceModel.Channels;
 
     [GeneratedCode("System.ServiceModel", "4.0.0.0"), ServiceContract(ConfigurationName="ServiceReference.IKNmRpnnoWCF", Namespace="http://kactus", SessionMode=SessionMode.Required)]
     public interface IAppServerWcfContract
