@@ -15,17 +15,17 @@ namespace AppServerBridge
     [ClassInterface(ClassInterfaceType.AutoDual), ProgId("KNmRpnnoBD.KNmRpnno"), ComVisible(true), Guid("992D0935-E87C-4358-B76E-B0AD2A3419B3")]
     public class AppServerComClient: IAppServerComClient, IAppServer, IDisposable
     {
-        private IAppServerWcfContract com;
+        private IAppServerWcfContract channel;
         private object g_data_in;
         private object g_data_out;
-        private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_txtError;
+        private string g_endpointConfigurationName;
+        private string g_remoteAddress;
         /// <summary>
         /// User-facing Spanish text telling the user the idle time was exceeded and to sign in
         /// again. It is reported after timeouts and, in some methods, after communication failures.
         /// </summary>
-        private string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
+        private string InactivityMessage = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
 
         /// <summary>
         /// On a communication failure or a timeout, this reconnects, logs in again and repeats the
@@ -37,7 +37,7 @@ namespace AppServerBridge
         {
             try
             {
-                object obj2 = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                object obj2 = this.channel.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 if (obj2 == null)
                 {
                     return DBNull.Value;
@@ -52,7 +52,7 @@ namespace AppServerBridge
             catch (CommunicationException)
             {
                 this.InicializaServer();
-                object obj3 = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                object obj3 = this.channel.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 if (obj3 == null)
                 {
                     return DBNull.Value;
@@ -62,7 +62,7 @@ namespace AppServerBridge
             catch (TimeoutException)
             {
                 this.InicializaServer();
-                object obj4 = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                object obj4 = this.channel.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 if (obj4 == null)
                 {
                     return DBNull.Value;
@@ -95,7 +95,7 @@ namespace AppServerBridge
             }
             try
             {
-                return this.com.AS_DataRequest(ProviderName, objArray);
+                return this.channel.AS_DataRequest(ProviderName, objArray);
             }
             catch (FaultException exception)
             {
@@ -104,13 +104,13 @@ namespace AppServerBridge
             catch (CommunicationException)
             {
                 this.InicializaServer();
-                return this.com.AS_DataRequest(ProviderName, objArray);
+                return this.channel.AS_DataRequest(ProviderName, objArray);
             }
             catch (TimeoutException exception2)
             {
                 // Timeouts are not retried here. The caller gets the exception type name followed
                 // by the inactivity message.
-                throw new COMException(exception2.GetType().FullName + this.Message);
+                throw new COMException(exception2.GetType().FullName + this.InactivityMessage);
             }
             catch (Exception exception3)
             {
@@ -126,7 +126,7 @@ namespace AppServerBridge
         {
             try
             {
-                this.com.AS_Execute(ProviderName, CommandText, ref Params, ref OwnerData);
+                this.channel.AS_Execute(ProviderName, CommandText, ref Params, ref OwnerData);
             }
             catch (FaultException exception)
             {
@@ -138,7 +138,7 @@ namespace AppServerBridge
             }
             catch (TimeoutException exception3)
             {
-                throw new COMException(exception3.GetType().FullName + this.Message);
+                throw new COMException(exception3.GetType().FullName + this.InactivityMessage);
             }
             catch (Exception exception4)
             {
@@ -150,7 +150,7 @@ namespace AppServerBridge
         {
             try
             {
-                return this.com.AS_GetParams(ProviderName, ref OwnerData);
+                return this.channel.AS_GetParams(ProviderName, ref OwnerData);
             }
             catch (FaultException exception)
             {
@@ -159,11 +159,11 @@ namespace AppServerBridge
             catch (CommunicationException)
             {
                 this.InicializaServer();
-                return this.com.AS_GetParams(ProviderName, ref OwnerData);
+                return this.channel.AS_GetParams(ProviderName, ref OwnerData);
             }
             catch (TimeoutException exception2)
             {
-                throw new COMException(exception2.GetType().FullName + this.Message);
+                throw new COMException(exception2.GetType().FullName + this.InactivityMessage);
             }
             catch (Exception exception3)
             {
@@ -175,7 +175,7 @@ namespace AppServerBridge
         {
             try
             {
-                return this.com.AS_GetProviderNames();
+                return this.channel.AS_GetProviderNames();
             }
             catch (FaultException exception)
             {
@@ -184,11 +184,11 @@ namespace AppServerBridge
             catch (CommunicationException)
             {
                 this.InicializaServer();
-                return this.com.AS_GetProviderNames();
+                return this.channel.AS_GetProviderNames();
             }
             catch (TimeoutException exception2)
             {
-                throw new COMException(exception2.GetType().FullName + this.Message);
+                throw new COMException(exception2.GetType().FullName + this.InactivityMessage);
             }
             catch (Exception exception3)
             {
@@ -221,7 +221,7 @@ namespace AppServerBridge
             }
             try
             {
-                object obj2 = this.com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objArray, ref OwnerData);
+                object obj2 = this.channel.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objArray, ref OwnerData);
                 // After the call, Params is reset to an empty string, so values the server returns
                 // through objArray are not handed back to the caller.
                 Params = "";
@@ -234,7 +234,7 @@ namespace AppServerBridge
             catch (CommunicationException)
             {
                 this.InicializaServer();
-                object obj3 = this.com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objArray, ref OwnerData);
+                object obj3 = this.channel.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objArray, ref OwnerData);
                 Params = "";
                 return obj3;
             }
@@ -243,7 +243,7 @@ namespace AppServerBridge
                 // Unlike most calls here, a timeout is retried once after reconnecting and logging
                 // in again.
                 this.InicializaServer();
-                object obj4 = this.com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objArray, ref OwnerData);
+                object obj4 = this.channel.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objArray, ref OwnerData);
                 Params = "";
                 return obj4;
             }
@@ -257,7 +257,7 @@ namespace AppServerBridge
         {
             try
             {
-                return this.com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
+                return this.channel.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
             }
             catch (FaultException exception)
             {
@@ -266,11 +266,11 @@ namespace AppServerBridge
             catch (CommunicationException)
             {
                 this.InicializaServer();
-                return this.com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
+                return this.channel.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
             }
             catch (TimeoutException exception2)
             {
-                throw new COMException(exception2.GetType().FullName + this.Message);
+                throw new COMException(exception2.GetType().FullName + this.InactivityMessage);
             }
             catch (Exception exception3)
             {
@@ -287,7 +287,7 @@ namespace AppServerBridge
             try
             {
                 object[] objArray = (object[]) pDataIN;
-                this.com.AsignaEmpresa(objArray);
+                this.channel.AsignaEmpresa(objArray);
             }
             catch (FaultException exception)
             {
@@ -295,11 +295,11 @@ namespace AppServerBridge
             }
             catch (CommunicationException exception2)
             {
-                throw new COMException(exception2.GetType().FullName + "  " + this.Message);
+                throw new COMException(exception2.GetType().FullName + "  " + this.InactivityMessage);
             }
             catch (TimeoutException exception3)
             {
-                throw new COMException(exception3.GetType().FullName + "  " + this.Message);
+                throw new COMException(exception3.GetType().FullName + "  " + this.InactivityMessage);
             }
             catch (Exception exception4)
             {
@@ -311,7 +311,7 @@ namespace AppServerBridge
         {
             try
             {
-                this.com.ActualizarSalidas(pStCodProg);
+                this.channel.ActualizarSalidas(pStCodProg);
             }
             catch (FaultException exception)
             {
@@ -319,11 +319,11 @@ namespace AppServerBridge
             }
             catch (CommunicationException exception2)
             {
-                throw new COMException(exception2.GetType().FullName + "  " + this.Message);
+                throw new COMException(exception2.GetType().FullName + "  " + this.InactivityMessage);
             }
             catch (TimeoutException exception3)
             {
-                throw new COMException(exception3.GetType().FullName + "  " + this.Message);
+                throw new COMException(exception3.GetType().FullName + "  " + this.InactivityMessage);
             }
             catch (Exception exception4)
             {
@@ -335,7 +335,7 @@ namespace AppServerBridge
         {
             try
             {
-                return this.com.BuscarFechaServidor();
+                return this.channel.BuscarFechaServidor();
             }
             catch (FaultException exception)
             {
@@ -343,11 +343,11 @@ namespace AppServerBridge
             }
             catch (CommunicationException exception2)
             {
-                throw new COMException(exception2.GetType().FullName + "  " + this.Message);
+                throw new COMException(exception2.GetType().FullName + "  " + this.InactivityMessage);
             }
             catch (TimeoutException exception3)
             {
-                throw new COMException(exception3.GetType().FullName + "  " + this.Message);
+                throw new COMException(exception3.GetType().FullName + "  " + this.InactivityMessage);
             }
             catch (Exception exception4)
             {
@@ -361,7 +361,7 @@ namespace AppServerBridge
             {
                 object[] objArray = (object[]) pArrPrograma;
                 object[] objArray2 = null;
-                this.com.BuscarPathProgramaArreglo(objArray, pStParams, pStTipUsua, pStCodUsua, out objArray2);
+                this.channel.BuscarPathProgramaArreglo(objArray, pStParams, pStTipUsua, pStCodUsua, out objArray2);
                 pDataOUT = objArray2;
             }
             catch (FaultException exception)
@@ -370,11 +370,11 @@ namespace AppServerBridge
             }
             catch (CommunicationException exception2)
             {
-                throw new COMException(exception2.GetType().FullName + "  " + this.Message);
+                throw new COMException(exception2.GetType().FullName + "  " + this.InactivityMessage);
             }
             catch (TimeoutException exception3)
             {
-                throw new COMException(exception3.GetType().FullName + "  " + this.Message);
+                throw new COMException(exception3.GetType().FullName + "  " + this.InactivityMessage);
             }
             catch (Exception exception4)
             {
@@ -390,7 +390,7 @@ namespace AppServerBridge
                 // naming InvalidCastException.
                 object[] objArray = (object[]) pDataIN;
                 object[] objArray2 = null;
-                int num = this.com.EjecutarSQL(objArray, out objArray2, out pStError);
+                int num = this.channel.EjecutarSQL(objArray, out objArray2, out pStError);
                 pDataOUT = objArray2;
                 return num;
             }
@@ -405,7 +405,7 @@ namespace AppServerBridge
                 this.InicializaServer();
                 object[] objArray3 = (object[]) pDataIN;
                 object[] objArray4 = null;
-                int num2 = this.com.EjecutarSQL(objArray3, out objArray4, out pStError);
+                int num2 = this.channel.EjecutarSQL(objArray3, out objArray4, out pStError);
                 pDataOUT = objArray4;
                 return num2;
             }
@@ -414,7 +414,7 @@ namespace AppServerBridge
                 this.InicializaServer();
                 object[] objArray5 = (object[]) pDataIN;
                 object[] objArray6 = null;
-                int num3 = this.com.EjecutarSQL(objArray5, out objArray6, out pStError);
+                int num3 = this.channel.EjecutarSQL(objArray5, out objArray6, out pStError);
                 pDataOUT = objArray6;
                 return num3;
             }
@@ -442,7 +442,7 @@ namespace AppServerBridge
             try
             {
                 object[] objArray2 = null;
-                int num = this.com.Generic(objArray, out objArray2);
+                int num = this.channel.Generic(objArray, out objArray2);
                 pDataOUT = objArray2;
                 return num;
             }
@@ -452,11 +452,11 @@ namespace AppServerBridge
             }
             catch (CommunicationException exception2)
             {
-                throw new COMException(exception2.GetType().FullName + this.Message);
+                throw new COMException(exception2.GetType().FullName + this.InactivityMessage);
             }
             catch (TimeoutException exception3)
             {
-                throw new COMException(exception3.GetType().FullName + this.Message);
+                throw new COMException(exception3.GetType().FullName + this.InactivityMessage);
             }
             catch (Exception exception4)
             {
@@ -469,7 +469,7 @@ namespace AppServerBridge
             try
             {
                 object[] objArray = (object[]) pDataIN;
-                return this.com.GenerarRMT(objArray);
+                return this.channel.GenerarRMT(objArray);
             }
             catch (FaultException exception)
             {
@@ -477,11 +477,11 @@ namespace AppServerBridge
             }
             catch (CommunicationException exception2)
             {
-                throw new COMException(exception2.GetType().FullName + "  " + this.Message);
+                throw new COMException(exception2.GetType().FullName + "  " + this.InactivityMessage);
             }
             catch (TimeoutException exception3)
             {
-                throw new COMException(exception3.GetType().FullName + "  " + this.Message);
+                throw new COMException(exception3.GetType().FullName + "  " + this.InactivityMessage);
             }
             catch (Exception exception4)
             {
@@ -498,11 +498,11 @@ namespace AppServerBridge
         /// </summary>
         private void InicializaServer()
         {
-            this.Set_Appserver(this.g_valueA, this.g_valueB);
+            this.Set_Appserver(this.g_endpointConfigurationName, this.g_remoteAddress);
             // Every reconnect overwrites the stored login output and error text.
-            if (this.ProgramLogin(this.g_data_in, out this.g_data_out, out this.g_Txterror) == 1)
+            if (this.ProgramLogin(this.g_data_in, out this.g_data_out, out this.g_txtError) == 1)
             {
-                throw new COMException(this.g_Txterror);
+                throw new COMException(this.g_txtError);
             }
         }
 
@@ -519,7 +519,7 @@ namespace AppServerBridge
                 this.g_data_in = p_data_in;
                 object[] objArray = (object[]) p_data_in;
                 object[] objArray2 = null;
-                int num = this.com.ProgramLogin(objArray, out objArray2, out p_txtError);
+                int num = this.channel.ProgramLogin(objArray, out objArray2, out p_txtError);
                 p_data_out = objArray2;
                 return num;
             }
@@ -554,13 +554,13 @@ namespace AppServerBridge
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
-            if (this.com != null)
+            if (this.channel != null)
             {
-                ((IClientChannel) this.com).Abort();
+                ((IClientChannel) this.channel).Abort();
             }
-            this.g_valueA = valueA;
-            this.g_valueB = valueB;
-            this.com = new ServiceWrapper<IAppServerWcfContract>(valueA, valueB).Channel;
+            this.g_endpointConfigurationName = valueA;
+            this.g_remoteAddress = valueB;
+            this.channel = new ServiceWrapper<IAppServerWcfContract>(valueA, valueB).Channel;
         }
 
         /// <summary>
@@ -569,14 +569,14 @@ namespace AppServerBridge
         /// </summary>
         public void Dispose()
         {
-            if (this.com != null)
+            if (this.channel != null)
             {
-                if (((IClientChannel) this.com).State == CommunicationState.Faulted)
+                if (((IClientChannel) this.channel).State == CommunicationState.Faulted)
                 {
-                    ((IClientChannel) this.com).Abort();
+                    ((IClientChannel) this.channel).Abort();
                     return;
                 }
-                ((IClientChannel) this.com).Close();
+                ((IClientChannel) this.channel).Close();
             }
         }
     }

@@ -21,7 +21,7 @@ namespace AppServerBridge.Tests
     public class AppServerComClientTests: IDisposable
     {
         private const string Inactivity = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
-        private static readonly FieldInfo Com = typeof(AppServerComClient).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance);
+        private static readonly FieldInfo Channel = typeof(AppServerComClient).GetField("channel", BindingFlags.NonPublic | BindingFlags.Instance);
         private readonly ServiceHost host;
         private readonly string address;
 
@@ -165,7 +165,7 @@ namespace AppServerBridge.Tests
         {
             AppServerComClient client = this.Connect("ana");
             client.Dispose();
-            Assert.Equal(CommunicationState.Closed, ((IClientChannel) Com.GetValue(client)).State);
+            Assert.Equal(CommunicationState.Closed, ((IClientChannel) Channel.GetValue(client)).State);
         }
 
         [Fact]
@@ -235,8 +235,8 @@ namespace AppServerBridge.Tests
         /// </summary>
         private static void Drop(AppServerComClient client)
         {
-            ((IClientChannel) Com.GetValue(client)).Abort();
-            Com.SetValue(client, new DroppedChannel().GetTransparentProxy());
+            ((IClientChannel) Channel.GetValue(client)).Abort();
+            Channel.SetValue(client, new DroppedChannel().GetTransparentProxy());
         }
 
         /// <summary>
