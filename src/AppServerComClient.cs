@@ -37,12 +37,12 @@ namespace AppServerBridge
         {
             try
             {
-                object obj2 = this.channel.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (obj2 == null)
+                object result = this.channel.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                if (result == null)
                 {
                     return DBNull.Value;
                 }
-                return obj2;
+                return result;
             }
             catch (FaultException exception)
             {
@@ -52,28 +52,28 @@ namespace AppServerBridge
             catch (CommunicationException)
             {
                 this.InicializaServer();
-                object obj3 = this.channel.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (obj3 == null)
+                object result = this.channel.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                if (result == null)
                 {
                     return DBNull.Value;
                 }
-                return obj3;
+                return result;
             }
             catch (TimeoutException)
             {
                 this.InicializaServer();
-                object obj4 = this.channel.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (obj4 == null)
+                object result = this.channel.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                if (result == null)
                 {
                     return DBNull.Value;
                 }
-                return obj4;
+                return result;
             }
-            catch (Exception exception3)
+            catch (Exception exception)
             {
                 // Unexpected errors carry the exception type name directly followed by its
                 // message, with no separator.
-                throw new COMException(exception3.GetType().FullName + exception3.Message);
+                throw new COMException(exception.GetType().FullName + exception.Message);
             }
         }
 
@@ -84,18 +84,18 @@ namespace AppServerBridge
         /// </summary>
         public object AS_DataRequest(string ProviderName, object Data)
         {
-            object[] objArray;
+            object[] dataIn;
             if (!(Data is DBNull))
             {
-                objArray = (object[]) Data;
+                dataIn = (object[]) Data;
             }
             else
             {
-                objArray = new object[] { "" };
+                dataIn = new object[] { "" };
             }
             try
             {
-                return this.channel.AS_DataRequest(ProviderName, objArray);
+                return this.channel.AS_DataRequest(ProviderName, dataIn);
             }
             catch (FaultException exception)
             {
@@ -104,17 +104,17 @@ namespace AppServerBridge
             catch (CommunicationException)
             {
                 this.InicializaServer();
-                return this.channel.AS_DataRequest(ProviderName, objArray);
+                return this.channel.AS_DataRequest(ProviderName, dataIn);
             }
-            catch (TimeoutException exception2)
+            catch (TimeoutException exception)
             {
                 // Timeouts are not retried here. The caller gets the exception type name followed
                 // by the inactivity message.
-                throw new COMException(exception2.GetType().FullName + this.InactivityMessage);
+                throw new COMException(exception.GetType().FullName + this.InactivityMessage);
             }
-            catch (Exception exception3)
+            catch (Exception exception)
             {
-                throw new COMException(exception3.GetType().FullName + exception3.Message);
+                throw new COMException(exception.GetType().FullName + exception.Message);
             }
         }
 
@@ -132,17 +132,17 @@ namespace AppServerBridge
             {
                 throw new COMException(exception.Message);
             }
-            catch (CommunicationException exception2)
+            catch (CommunicationException exception)
             {
-                throw new COMException(exception2.Message);
+                throw new COMException(exception.Message);
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
-                throw new COMException(exception3.GetType().FullName + this.InactivityMessage);
+                throw new COMException(exception.GetType().FullName + this.InactivityMessage);
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                throw new COMException(exception4.GetType().FullName + exception4.Message);
+                throw new COMException(exception.GetType().FullName + exception.Message);
             }
         }
 
@@ -161,13 +161,13 @@ namespace AppServerBridge
                 this.InicializaServer();
                 return this.channel.AS_GetParams(ProviderName, ref OwnerData);
             }
-            catch (TimeoutException exception2)
+            catch (TimeoutException exception)
             {
-                throw new COMException(exception2.GetType().FullName + this.InactivityMessage);
+                throw new COMException(exception.GetType().FullName + this.InactivityMessage);
             }
-            catch (Exception exception3)
+            catch (Exception exception)
             {
-                throw new COMException(exception3.GetType().FullName + exception3.Message);
+                throw new COMException(exception.GetType().FullName + exception.Message);
             }
         }
 
@@ -186,13 +186,13 @@ namespace AppServerBridge
                 this.InicializaServer();
                 return this.channel.AS_GetProviderNames();
             }
-            catch (TimeoutException exception2)
+            catch (TimeoutException exception)
             {
-                throw new COMException(exception2.GetType().FullName + this.InactivityMessage);
+                throw new COMException(exception.GetType().FullName + this.InactivityMessage);
             }
-            catch (Exception exception3)
+            catch (Exception exception)
             {
-                throw new COMException(exception3.GetType().FullName + exception3.Message);
+                throw new COMException(exception.GetType().FullName + exception.Message);
             }
         }
 
@@ -210,22 +210,22 @@ namespace AppServerBridge
             {
                 Params = "";
             }
-            object[] objArray = null;
-            if ((Params is object[]) && !(Params is DBNull))
+            object[] paramArray;
+            if (Params is object[])
             {
-                objArray = (object[]) Params;
+                paramArray = (object[]) Params;
             }
             else
             {
-                objArray = new object[] { Params };
+                paramArray = new object[] { Params };
             }
             try
             {
-                object obj2 = this.channel.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objArray, ref OwnerData);
+                object result = this.channel.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref paramArray, ref OwnerData);
                 // After the call, Params is reset to an empty string, so values the server returns
-                // through objArray are not handed back to the caller.
+                // through paramArray are not handed back to the caller.
                 Params = "";
-                return obj2;
+                return result;
             }
             catch (FaultException exception)
             {
@@ -234,22 +234,22 @@ namespace AppServerBridge
             catch (CommunicationException)
             {
                 this.InicializaServer();
-                object obj3 = this.channel.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objArray, ref OwnerData);
+                object result = this.channel.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref paramArray, ref OwnerData);
                 Params = "";
-                return obj3;
+                return result;
             }
             catch (TimeoutException)
             {
                 // Unlike most calls here, a timeout is retried once after reconnecting and logging
                 // in again.
                 this.InicializaServer();
-                object obj4 = this.channel.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objArray, ref OwnerData);
+                object result = this.channel.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref paramArray, ref OwnerData);
                 Params = "";
-                return obj4;
+                return result;
             }
-            catch (Exception exception3)
+            catch (Exception exception)
             {
-                throw new COMException(exception3.GetType().FullName + exception3.Message);
+                throw new COMException(exception.GetType().FullName + exception.Message);
             }
         }
 
@@ -268,13 +268,13 @@ namespace AppServerBridge
                 this.InicializaServer();
                 return this.channel.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
             }
-            catch (TimeoutException exception2)
+            catch (TimeoutException exception)
             {
-                throw new COMException(exception2.GetType().FullName + this.InactivityMessage);
+                throw new COMException(exception.GetType().FullName + this.InactivityMessage);
             }
-            catch (Exception exception3)
+            catch (Exception exception)
             {
-                throw new COMException(exception3.GetType().FullName + exception3.Message);
+                throw new COMException(exception.GetType().FullName + exception.Message);
             }
         }
 
@@ -286,24 +286,24 @@ namespace AppServerBridge
         {
             try
             {
-                object[] objArray = (object[]) pDataIN;
-                this.channel.AsignaEmpresa(objArray);
+                object[] dataIn = (object[]) pDataIN;
+                this.channel.AsignaEmpresa(dataIn);
             }
             catch (FaultException exception)
             {
                 throw new COMException(exception.Message);
             }
-            catch (CommunicationException exception2)
+            catch (CommunicationException exception)
             {
-                throw new COMException(exception2.GetType().FullName + "  " + this.InactivityMessage);
+                throw new COMException(exception.GetType().FullName + "  " + this.InactivityMessage);
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
-                throw new COMException(exception3.GetType().FullName + "  " + this.InactivityMessage);
+                throw new COMException(exception.GetType().FullName + "  " + this.InactivityMessage);
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                throw new COMException(exception4.GetType().FullName + "  " + exception4.Message);
+                throw new COMException(exception.GetType().FullName + "  " + exception.Message);
             }
         }
 
@@ -317,17 +317,17 @@ namespace AppServerBridge
             {
                 throw new COMException(exception.Message);
             }
-            catch (CommunicationException exception2)
+            catch (CommunicationException exception)
             {
-                throw new COMException(exception2.GetType().FullName + "  " + this.InactivityMessage);
+                throw new COMException(exception.GetType().FullName + "  " + this.InactivityMessage);
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
-                throw new COMException(exception3.GetType().FullName + "  " + this.InactivityMessage);
+                throw new COMException(exception.GetType().FullName + "  " + this.InactivityMessage);
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                throw new COMException(exception4.GetType().FullName + "  " + exception4.Message);
+                throw new COMException(exception.GetType().FullName + "  " + exception.Message);
             }
         }
 
@@ -341,17 +341,17 @@ namespace AppServerBridge
             {
                 throw new COMException(exception.Message);
             }
-            catch (CommunicationException exception2)
+            catch (CommunicationException exception)
             {
-                throw new COMException(exception2.GetType().FullName + "  " + this.InactivityMessage);
+                throw new COMException(exception.GetType().FullName + "  " + this.InactivityMessage);
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
-                throw new COMException(exception3.GetType().FullName + "  " + this.InactivityMessage);
+                throw new COMException(exception.GetType().FullName + "  " + this.InactivityMessage);
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                throw new COMException(exception4.GetType().FullName + "  " + exception4.Message);
+                throw new COMException(exception.GetType().FullName + "  " + exception.Message);
             }
         }
 
@@ -359,26 +359,26 @@ namespace AppServerBridge
         {
             try
             {
-                object[] objArray = (object[]) pArrPrograma;
-                object[] objArray2 = null;
-                this.channel.BuscarPathProgramaArreglo(objArray, pStParams, pStTipUsua, pStCodUsua, out objArray2);
-                pDataOUT = objArray2;
+                object[] dataIn = (object[]) pArrPrograma;
+                object[] dataOut = null;
+                this.channel.BuscarPathProgramaArreglo(dataIn, pStParams, pStTipUsua, pStCodUsua, out dataOut);
+                pDataOUT = dataOut;
             }
             catch (FaultException exception)
             {
                 throw new COMException(exception.Message);
             }
-            catch (CommunicationException exception2)
+            catch (CommunicationException exception)
             {
-                throw new COMException(exception2.GetType().FullName + "  " + this.InactivityMessage);
+                throw new COMException(exception.GetType().FullName + "  " + this.InactivityMessage);
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
-                throw new COMException(exception3.GetType().FullName + "  " + this.InactivityMessage);
+                throw new COMException(exception.GetType().FullName + "  " + this.InactivityMessage);
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                throw new COMException(exception4.GetType().FullName + "  " + exception4.Message);
+                throw new COMException(exception.GetType().FullName + "  " + exception.Message);
             }
         }
 
@@ -388,11 +388,11 @@ namespace AppServerBridge
             {
                 // This cast is inside the try, so a non-array input surfaces as a COMException
                 // naming InvalidCastException.
-                object[] objArray = (object[]) pDataIN;
-                object[] objArray2 = null;
-                int num = this.channel.EjecutarSQL(objArray, out objArray2, out pStError);
-                pDataOUT = objArray2;
-                return num;
+                object[] dataIn = (object[]) pDataIN;
+                object[] dataOut = null;
+                int result = this.channel.EjecutarSQL(dataIn, out dataOut, out pStError);
+                pDataOUT = dataOut;
+                return result;
             }
             catch (FaultException exception)
             {
@@ -403,24 +403,24 @@ namespace AppServerBridge
                 // The input is cast again after reconnecting. The retry's pStError replaces the
                 // first attempt's.
                 this.InicializaServer();
-                object[] objArray3 = (object[]) pDataIN;
-                object[] objArray4 = null;
-                int num2 = this.channel.EjecutarSQL(objArray3, out objArray4, out pStError);
-                pDataOUT = objArray4;
-                return num2;
+                object[] dataIn = (object[]) pDataIN;
+                object[] dataOut = null;
+                int result = this.channel.EjecutarSQL(dataIn, out dataOut, out pStError);
+                pDataOUT = dataOut;
+                return result;
             }
             catch (TimeoutException)
             {
                 this.InicializaServer();
-                object[] objArray5 = (object[]) pDataIN;
-                object[] objArray6 = null;
-                int num3 = this.channel.EjecutarSQL(objArray5, out objArray6, out pStError);
-                pDataOUT = objArray6;
-                return num3;
+                object[] dataIn = (object[]) pDataIN;
+                object[] dataOut = null;
+                int result = this.channel.EjecutarSQL(dataIn, out dataOut, out pStError);
+                pDataOUT = dataOut;
+                return result;
             }
-            catch (Exception exception3)
+            catch (Exception exception)
             {
-                throw new COMException(exception3.GetType().FullName + "  " + exception3.Message);
+                throw new COMException(exception.GetType().FullName + "  " + exception.Message);
             }
         }
 
@@ -430,37 +430,37 @@ namespace AppServerBridge
         /// </summary>
         public int Generic(object pDataIN, out object pDataOUT)
         {
-            object[] objArray;
+            object[] dataIn;
             if (pDataIN is DBNull)
             {
-                objArray = new object[] { "" };
+                dataIn = new object[] { "" };
             }
             else
             {
-                objArray = (object[]) pDataIN;
+                dataIn = (object[]) pDataIN;
             }
             try
             {
-                object[] objArray2 = null;
-                int num = this.channel.Generic(objArray, out objArray2);
-                pDataOUT = objArray2;
-                return num;
+                object[] dataOut = null;
+                int result = this.channel.Generic(dataIn, out dataOut);
+                pDataOUT = dataOut;
+                return result;
             }
             catch (FaultException exception)
             {
                 throw new COMException(exception.Message);
             }
-            catch (CommunicationException exception2)
+            catch (CommunicationException exception)
             {
-                throw new COMException(exception2.GetType().FullName + this.InactivityMessage);
+                throw new COMException(exception.GetType().FullName + this.InactivityMessage);
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
-                throw new COMException(exception3.GetType().FullName + this.InactivityMessage);
+                throw new COMException(exception.GetType().FullName + this.InactivityMessage);
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                throw new COMException(exception4.GetType().FullName + exception4.Message);
+                throw new COMException(exception.GetType().FullName + exception.Message);
             }
         }
 
@@ -468,24 +468,24 @@ namespace AppServerBridge
         {
             try
             {
-                object[] objArray = (object[]) pDataIN;
-                return this.channel.GenerarRMT(objArray);
+                object[] dataIn = (object[]) pDataIN;
+                return this.channel.GenerarRMT(dataIn);
             }
             catch (FaultException exception)
             {
                 throw new COMException(exception.Message);
             }
-            catch (CommunicationException exception2)
+            catch (CommunicationException exception)
             {
-                throw new COMException(exception2.GetType().FullName + "  " + this.InactivityMessage);
+                throw new COMException(exception.GetType().FullName + "  " + this.InactivityMessage);
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
-                throw new COMException(exception3.GetType().FullName + "  " + this.InactivityMessage);
+                throw new COMException(exception.GetType().FullName + "  " + this.InactivityMessage);
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                throw new COMException(exception4.GetType().FullName + "  " + exception4.Message);
+                throw new COMException(exception.GetType().FullName + "  " + exception.Message);
             }
         }
 
@@ -517,34 +517,34 @@ namespace AppServerBridge
                 // Stored before the remote call so a later reconnect can replay this login even if
                 // this attempt fails.
                 this.g_data_in = p_data_in;
-                object[] objArray = (object[]) p_data_in;
-                object[] objArray2 = null;
-                int num = this.channel.ProgramLogin(objArray, out objArray2, out p_txtError);
-                p_data_out = objArray2;
-                return num;
+                object[] dataIn = (object[]) p_data_in;
+                object[] dataOut = null;
+                int result = this.channel.ProgramLogin(dataIn, out dataOut, out p_txtError);
+                p_data_out = dataOut;
+                return result;
             }
             catch (FaultException exception)
             {
                 throw new COMException(exception.Message);
             }
-            catch (CommunicationException exception2)
+            catch (CommunicationException exception)
             {
                 // On a communication failure or a timeout, login reports 1 with the exception text
                 // instead of throwing, as for a refused login, so InicializaServer stops a retry whose
                 // replayed login fails this way.
                 p_data_out = 0;
-                p_txtError = exception2.Message;
+                p_txtError = exception.Message;
                 return 1;
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
                 p_data_out = 0;
-                p_txtError = exception3.Message;
+                p_txtError = exception.Message;
                 return 1;
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                throw new COMException(exception4.Message);
+                throw new COMException(exception.Message);
             }
         }
 
